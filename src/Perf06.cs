@@ -91,6 +91,50 @@ public static partial class Perf06
     }
   }
   
+  [CompilationMapping(SourceConstructFlags.Value)]
+  public static int NumRows
+  {
+    get
+    {
+      return 10000;
+    }
+  }
+  
+  public static void Initialize(RdmConnection conn)
+  {
+    conn.Open();
+    Perf06.DropDatabase(conn, "perf06");
+    Perf06.CreateThisDatabase(conn, "perf06", new string[] { "CREATE TABLE Simple (int_col INTEGER)" });
+    var cmd = conn.CreateCommand();
+    cmd.CommandText = "OPEN perf06";
+    cmd.ExecuteNonQuery();
+  }
+  
+  public static void DeleteRows(RdmConnection conn)
+  {
+    var cmd = conn.CreateCommand();
+    cmd.CommandText = "DELETE FROM Simple";
+    cmd.ExecuteNonQuery();
+    cmd.CommandText = "COMMIT";
+    cmd.ExecuteNonQuery();
+  }
+  
+  public static void Cleanup(RdmConnection conn)
+  {
+    var cmd = conn.CreateCommand();
+    cmd.CommandText = "CLOSE perf06";
+    cmd.ExecuteNonQuery();
+    Perf06.DropDatabase(conn, "perf06");
+    conn.Close();
+  }
+  
+  [EntryPoint]
+  public static int Main(string[] argv)
+  {
+    Connections.ConnectionHolder.RunBenchmark();
+    return 0;
+  }
+  
   internal class StatementExecutor : FSharpFunc<string, Unit>
   {
     public RdmCommand cmd;
