@@ -15,7 +15,7 @@ public static partial class Perf06
   /// </summary>
   public static void DropDatabase(RdmConnection conn, string name)
   {
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     try
     {
       // The name is concatenated into SQL, so CheckDatabaseName rejects anything but an identifier
@@ -30,7 +30,7 @@ public static partial class Perf06
   
   public static void CreateThisDatabase(RdmConnection conn, string name, string[] cmds)
   {
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = "CREATE DATABASE " + CheckDatabaseName(name);
     cmd.ExecuteNonQuery();
     var arrArg = cmds;
@@ -47,7 +47,7 @@ public static partial class Perf06
     FSharpFunc<int, FSharpFunc<int, Unit>> fmt = ExtraTopLevelOperators.PrintFormat<FSharpFunc<int, FSharpFunc<int, Unit>>>(new PrintfFormat<FSharpFunc<int, FSharpFunc<int, Unit>>, TextWriter, Unit, Unit, Tuple<int, int>>("Add %d rows with %-5d rows/transaction"));
     FSharpFunc<int, int>.InvokeFast<Unit>(new CurriedRowAction(fmt), NumRows, transactionSize);
     Stopwatch sw = Stopwatch.StartNew();
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = "INSERT INTO Simple VALUES 1";
     // Yields 1..NumRows; the values are ignored and serve only as an iteration count.
     var arg0 = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(1, 1, NumRows));
@@ -105,14 +105,14 @@ public static partial class Perf06
     conn.Open();
     Perf06.DropDatabase(conn, "perf06");
     Perf06.CreateThisDatabase(conn, "perf06", new string[] { "CREATE TABLE Simple (int_col INTEGER)" });
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = "OPEN perf06";
     cmd.ExecuteNonQuery();
   }
   
   public static void DeleteRows(RdmConnection conn)
   {
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = "DELETE FROM Simple";
     cmd.ExecuteNonQuery();
     cmd.CommandText = "COMMIT";
@@ -121,7 +121,7 @@ public static partial class Perf06
   
   public static void Cleanup(RdmConnection conn)
   {
-    var cmd = conn.CreateCommand();
+    using var cmd = conn.CreateCommand();
     cmd.CommandText = "CLOSE perf06";
     cmd.ExecuteNonQuery();
     Perf06.DropDatabase(conn, "perf06");

@@ -109,7 +109,7 @@ namespace Raima.Rdm
       source.ToDictionary(p => p.Key, p => new List<string>(p.Value));
   }
 
-  public class RdmCommand
+  public class RdmCommand : IDisposable
   {
     private readonly RdmConnection connection;
 
@@ -118,6 +118,11 @@ namespace Raima.Rdm
     public string CommandText { get; set; }
 
     public int ExecuteNonQuery() => connection.Execute(CommandText);
+
+    // An in-memory command holds nothing to release.
+    public void Dispose()
+    {
+    }
   }
 
   public class RdmTransaction
