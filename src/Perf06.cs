@@ -33,9 +33,8 @@ public static partial class Perf06
     using var cmd = conn.CreateCommand();
     cmd.CommandText = "CREATE DATABASE " + CheckDatabaseName(name);
     cmd.ExecuteNonQuery();
-    var arrArg = cmds;
     // Every schema statement reuses the one command, overwriting CommandText each time.
-    ArrayModule.Iterate<string>(new StatementExecutor(cmd), arrArg);
+    ArrayModule.Iterate<string>(new StatementExecutor(cmd), cmds);
     cmd.CommandText = "COMMIT";
     cmd.ExecuteNonQuery();
     cmd.CommandText = "CLOSE " + name;

@@ -10,16 +10,12 @@ namespace Connections
   {
     public static void RunBenchmark()
     {
-      // NumRows is read once before any run, so every batch size below inserts the same number of
-      // rows.
-      int numRows = Perf06.NumRows;
       ExtraTopLevelOperators.PrintFormatLine<Unit>(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>("Perf06 Example"));
       ExtraTopLevelOperators.PrintFormatLine<Unit>(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
       // Autocommit is off, so inserted rows only persist through the explicit commits made in
       // AddRows.
-      RdmConnection local107 = new RdmConnection("host=local;openmode=x;tfstype=tfst;autocommit=off");
       // Perf06.Connection reads this field, so it must be assigned before Initialize or any run.
-      SharedConnection = local107;
+      SharedConnection = new RdmConnection("host=local;openmode=x;tfstype=tfst;autocommit=off");
       Perf06.Initialize(Perf06.Connection);
       ExtraTopLevelOperators.PrintFormatLine<Unit>(new PrintfFormat<Unit, TextWriter, Unit, Unit, Unit>(""));
       // Runs from largest to smallest batch size; each run inserts NumRows rows and then deletes
