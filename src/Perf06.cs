@@ -54,20 +54,18 @@ public static partial class Perf06
     // transaction and a count of 0.
     var initialState = new Tuple<FSharpOption<RdmTransaction>, int>(null, 0);
     var folder = new BatchStepFactory(conn, transactionSize, cmd);
-    var trans = SeqModule.Fold<int, Tuple<FSharpOption<RdmTransaction>, int>>(folder, initialState, arg0);
-    FSharpOption<RdmTransaction> matchValue = trans.Item1;
+    var finalState = SeqModule.Fold<int, Tuple<FSharpOption<RdmTransaction>, int>>(folder, initialState, arg0);
+    FSharpOption<RdmTransaction> openTrans = finalState.Item1;
     // A trailing partial batch stays open after the fold. With 10000 rows and a size of 3000, 1000
     // rows are committed here.
-    if (matchValue != null)
+    if (openTrans != null)
     {
-      RdmTransaction trans2 = matchValue.Value;
-      trans2.Commit();
+      openTrans.Value.Commit();
     }
     // Timing includes the final commit but not the deletes made by the caller.
     sw.Stop();
-    FSharpFunc<long, Unit> clo4 = ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<long, Unit>>(new PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long>("\t%d millisecs"));
-    long arg2 = sw.ElapsedMilliseconds;
-    clo4.Invoke(arg2);
+    FSharpFunc<long, Unit> printElapsed = ExtraTopLevelOperators.PrintFormatLine<FSharpFunc<long, Unit>>(new PrintfFormat<FSharpFunc<long, Unit>, TextWriter, Unit, Unit, long>("\t%d millisecs"));
+    printElapsed.Invoke(sw.ElapsedMilliseconds);
   }
   
   private static string CheckDatabaseName(string name)
@@ -214,26 +212,25 @@ public static partial class Perf06
     /// </summary>
     public override Tuple<FSharpOption<RdmTransaction>, int> Invoke(int ii)
     {
-      RdmTransaction trans2;
-      FSharpOption<RdmTransaction> matchValue = trans;
-      if (matchValue == null)
+      RdmTransaction openTrans;
+      if (trans == null)
       {
-        trans2 = conn.BeginTransaction();
+        openTrans = conn.BeginTransaction();
       }
       else
       {
-        trans2 = matchValue.Value;
+        openTrans = trans.Value;
       }
       cmd.ExecuteNonQuery();
       int num4 = count + 1;
       if (num4 == transactionSize)
       {
-        trans2.Commit();
+        openTrans.Commit();
         return new Tuple<FSharpOption<RdmTransaction>, int>(null, 0);
       }
       else
       {
-        return new Tuple<FSharpOption<RdmTransaction>, int>(FSharpOption<RdmTransaction>.Some(trans2), num4);
+        return new Tuple<FSharpOption<RdmTransaction>, int>(FSharpOption<RdmTransaction>.Some(openTrans), num4);
       }
     }
   }
